@@ -11,7 +11,7 @@ process.env.HOME = home;
 process.env.XDG_DATA_HOME = join(home, 'share');
 
 export function mono(program, args, env = {}) {
-  const child = spawn('mono', [program, ...args], { env: { ...process.env, ...env }, stdio: ['ignore', 'pipe', 'inherit'] });
+  const child = spawn('mono', [program, ...args], { env: { ...process.env, ...env }, stdio: ['ignore', 'pipe', 'inherit'], timeout: 120000 });
   const run = { output: '', exit: new Promise(resolve => child.on('exit', resolve)) };
   child.stdout.on('data', data => run.output += data);
   return run;
