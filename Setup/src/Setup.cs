@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -216,8 +217,8 @@ internal class Setup : Form {
     /// REMOVE=StartMenuShortcut".
     /// </summary>
     static string ShortcutFeatures(bool desktop, bool startMenu) {
-        var added = new System.Collections.Generic.List<string> { "Studio" };
-        var removed = new System.Collections.Generic.List<string>();
+        var added = new List<string> { "Studio" };
+        var removed = new List<string>();
         (desktop ? added : removed).Add("DesktopShortcut");
         (startMenu ? added : removed).Add("StartMenuShortcut");
         return " ADDLOCAL=" + string.Join(",", added) + (removed.Count == 0 ? "" : " REMOVE=" + string.Join(",", removed));
@@ -228,7 +229,7 @@ internal class Setup : Form {
     /// first 16 hex digits of its SHA-256. It then runs msiexec and returns its exit code.
     /// </summary>
     static int Install(bool quiet, bool desktop, bool startMenu) {
-        string cache = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BrataLia Limited Test", "InstallerCache");
+        string cache = Path.Combine(Home, "InstallerCache");
         Directory.CreateDirectory(cache);
         string hash;
         string msi;
@@ -236,7 +237,7 @@ internal class Setup : Form {
         using (Stream package = Assembly.GetExecutingAssembly().GetManifestResourceStream("package")) {
             using (var sha = SHA256.Create()) hash = BitConverter.ToString(sha.ComputeHash(package)).Replace("-", "");
             package.Position = 0;
-            msi = Path.Combine(cache, "BrataLia-" + "1.1.14" + "-" + hash.Substring(0, 16) + ".msi");
+            msi = Path.Combine(cache, "BrataLia-1.1.14-" + hash.Substring(0, 16) + ".msi");
             temporary = Path.Combine(cache, Guid.NewGuid().ToString("N") + ".tmp");
             try {
                 using (var output = File.Create(temporary)) {
