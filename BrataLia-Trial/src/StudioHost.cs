@@ -41,9 +41,8 @@ internal static class StudioHost
         {
             if (message.Msg == WmSessionChange)
             {
-                IntPtr session = message.LParam;
                 // Only events for this process's session count.
-                if (session.ToInt32() == sessionId)
+                if (message.LParam.ToInt32() == sessionId)
                 {
                     int reason = message.WParam.ToInt32();
                     if (reason == SessionLock || reason == ConsoleDisconnect || reason == RemoteDisconnect)
@@ -75,7 +74,7 @@ internal static class StudioHost
         public uint Scheduling;
     }
     [StructLayout(LayoutKind.Sequential)]
-    private struct Io { public ulong A, B, C, D, E, F; }
+    private struct Io { public ulong ReadOperations, WriteOperations, OtherOperations, ReadBytes, WriteBytes, OtherBytes; }
     [StructLayout(LayoutKind.Sequential)]
     private struct Limits
     {
